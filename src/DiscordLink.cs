@@ -16,9 +16,15 @@ namespace DrataVan
                      ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             BackColor = Color.Transparent;
             Cursor = Cursors.Hand;
-            // UseShellExecute hands the URL to the shell, which opens it in the default browser.
-            Click += (_, __) => System.Diagnostics.Process.Start(
-                new System.Diagnostics.ProcessStartInfo(Invite) { UseShellExecute = true });
+            Click += (_, __) => OpenInvite();
+        }
+        // UseShellExecute hands the URL to the shell, which opens it in the default browser; Mono's
+        // shell runs no URL, so there xdg-open opens it.
+        public static void OpenInvite()
+        {
+            System.Diagnostics.Process.Start(System.Environment.OSVersion.Platform == System.PlatformID.Unix
+                ? new System.Diagnostics.ProcessStartInfo("xdg-open", Invite)
+                : new System.Diagnostics.ProcessStartInfo(Invite) { UseShellExecute = true });
         }
         /// <summary>
         /// No animation timer here; the control repaints only when hover changes.

@@ -311,7 +311,7 @@ namespace DrataVan
 
         string InShardData(string name)
         {
-            var root = Path.GetFullPath(ShardData).TrimEnd('\\') + "\\";
+            var root = Path.GetFullPath(ShardData).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var full = Path.GetFullPath(Path.Combine(ShardData, name));
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 throw new Exception(name + " is not a valid shard file name.");
@@ -480,7 +480,7 @@ namespace DrataVan
                 !Version.TryParse(l.version ?? "", out latest) || latest <= current)
                 return false;
 
-            string exe = Process.GetCurrentProcess().MainModule.FileName;
+            string exe = System.Reflection.Assembly.GetExecutingAssembly().Location;
             string tmp = exe + ".new";
             string old = exe + ".old";
             try
