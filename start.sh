@@ -13,5 +13,6 @@ python3 -m http.server 8471 --bind 127.0.0.1 -d "$run/source" > "$run/http.log" 
 python3 stubs/gameserver.py 2593 &
 exe=src/bin/Debug/net48
 printf '{"updateUrl":"http://127.0.0.1:8471/","uoPath":"%s"}' "$PWD/stubs/uo" > $exe/launcher.json
-export XDG_DATA_HOME="$run/data" MONO_IOMAP=all BROWSER="$PWD/stubs/browser.sh"
+# XDG_DATA_DIRS names no installed browser, so xdg-open hands links to $BROWSER
+export XDG_DATA_HOME="$run/data" XDG_DATA_DIRS="$run" MONO_IOMAP=all BROWSER="$PWD/stubs/browser.sh"
 if [ -n "$DISPLAY" ]; then mono $exe/DrataVan.exe "$@"; else xvfb-run -a mono $exe/DrataVan.exe "$@"; fi

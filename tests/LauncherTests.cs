@@ -60,6 +60,7 @@ namespace DrataVan.Tests
         public void TryAgain_RunsTheCheckAgainAfterAnError()
         {
             var s = new Shard();
+            s.Cfg.serverPort = Shard.FreePort();
             s.Cfg.Save();
             using (var w = new Window())
             {
@@ -120,6 +121,7 @@ namespace DrataVan.Tests
             string log = Path.Combine(s.Root, "browser.log");
             Environment.SetEnvironmentVariable("BROWSER", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "browser.sh"));
             Environment.SetEnvironmentVariable("BROWSER_LOG", log);
+            Environment.SetEnvironmentVariable("XDG_DATA_DIRS", s.Root);   // no installed browser takes the link first
             Window.Clicks(new DiscordLink(SystemFonts.DefaultFont));
             Shard.WaitUntil(() => File.Exists(log) && File.ReadAllText(log).Trim() == DiscordLink.Invite, "the browser got the invite");
         }

@@ -55,9 +55,20 @@ namespace DrataVan.Tests
 
         public void Save(Manifest m) { File.WriteAllText(Path.Combine(Source, "manifest.json"), new JavaScriptSerializer().Serialize(m)); }
 
+        public static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        // Polls for up to 30 s; a file read while the launcher writes it counts as not yet.
         public static void WaitUntil(Func<bool> done, string what)
         {
-            for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(100);
+            Func<bool> now = () => { try { return done(); } catch (Exception) { return false; } };
+            for (int i = 0; i < 300 && !now(); i++) Thread.Sleep(100);
             Assert.True(done(), what);
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -82,10 +81,7 @@ namespace DrataVan.Tests
         {
             var s = new Shard();
             var m = s.Publish(2593, "map0.mul");
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            string moved = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
-            port.Stop();
+            string moved = "http://127.0.0.1:" + Shard.FreePort() + "/";
             m.moveTo = moved;
             s.Save(m);
             string portable = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher.json");
@@ -139,7 +135,7 @@ namespace DrataVan.Tests
             }
             finally
             {
-                if (File.Exists(exe + ".old")) { File.Copy(exe + ".old", exe, true); File.Delete(exe + ".old"); }
+                if (File.Exists(exe + ".old")) { File.Delete(exe); File.Move(exe + ".old", exe); }
             }
         }
     }
