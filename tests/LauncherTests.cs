@@ -96,7 +96,7 @@ namespace DrataVan.Tests
         }
 
         [Fact]
-        public void Repair_ChecksAgainAndDownloadsADamagedFile()
+        public void Repair_ForgetsTheChecksAndInstallsADamagedClientAgain()
         {
             var s = new Shard();
             s.Publish(2593, "map0.mul");
@@ -104,12 +104,10 @@ namespace DrataVan.Tests
             using (var w = new Window())
             {
                 w.WaitFor("Ready to play!");
-                string file = s.ShardFile("map0.mul");
-                DateTime time = File.GetLastWriteTimeUtc(file);
-                File.WriteAllText(file, "DAMAGED map0.mul");      // same size and time: the cache still trusts it
-                File.SetLastWriteTimeUtc(file, time);
+                string exe = s.ClientFile("ClassicUO.exe"), good = Updater.Sha256(exe);
+                File.WriteAllText(exe, "DAMAGED");                // the checks passed before still vouch for it
                 w.Click("_repair");
-                Shard.WaitUntil(() => File.ReadAllText(file) == "data of map0.mul", "repair downloads the file again");
+                Shard.WaitUntil(() => Updater.Sha256(exe) == good, "repair installs the client again");
                 w.WaitFor("Ready to play!");
             }
         }
