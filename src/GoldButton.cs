@@ -89,6 +89,7 @@ namespace DrataVan
                             g.FillRectangle(sh, sx - 30, r.Y, 60, r.Height);
                         }
                         g.Clip = oldClip;
+                        oldClip.Dispose();
                     }
                 }
 
@@ -117,6 +118,7 @@ namespace DrataVan
                     g.DrawString(w, wf, sh, x + 2, y + 2);
                 using (SolidBrush fill = new SolidBrush(txt))
                     g.DrawString(w, wf, fill, x, y);
+                if (wf != Font) wf.Dispose();
             }
         }
 

@@ -109,6 +109,7 @@ namespace DrataVan
                     g.FillRectangle(gb, sx - 25, ar.Y, 50, ar.Height);
                 }
                 g.Clip = oldClip;
+                oldClip.Dispose();
             }
 
             string text = Enabled ? Text : "Updating...";
@@ -125,6 +126,7 @@ namespace DrataVan
                 !Enabled ? Color.FromArgb(170, 150, 120) :
                 _hover ? Color.FromArgb(255, 236, 190) : Color.FromArgb(240, 214, 160)))
                 g.DrawString(text, wf, fill, tx, ty);
+            if (wf != Font) wf.Dispose();
         }
     }
 }
