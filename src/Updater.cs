@@ -247,7 +247,7 @@ namespace DrataVan
                         foreach (var f in Directory.GetFiles(ClientDir))
                             if (!string.Equals(Path.GetFileName(f), "settings.json", StringComparison.OrdinalIgnoreCase))
                                 try { File.Delete(f); } catch { }
-                    using (var z = System.IO.Compression.ZipFile.OpenRead(zip))
+                    using (var z = ZipFile.OpenRead(zip))
                         foreach (var e in z.Entries)
                         {
                             var dest = Path.GetFullPath(Path.Combine(ClientDir, e.FullName));
