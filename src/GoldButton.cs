@@ -107,18 +107,18 @@ namespace DrataVan
                 }
 
                 // caption with drop shadow
-                string w = Enabled ? Text : "Updating...";
-                Font wf = Enabled ? Font : new Font(Font.FontFamily, Font.Size * 0.6f, Font.Style);
-                SizeF sz = g.MeasureString(w, wf);
+                string text = Enabled ? Text : "Updating...";
+                Font textFont = Enabled ? Font : new Font(Font.FontFamily, Font.Size * 0.6f, Font.Style);
+                SizeF sz = g.MeasureString(text, textFont);
                 // Centred on the whole control; pressing lowers it 1 px.
                 float x = (Width - sz.Width) / 2f, y = (Height - sz.Height) / 2f + (_down ? 1 : 0);
                 Color txt = !Enabled ? Color.FromArgb(150, 130, 95) :
                     _down ? Color.FromArgb(185, 140, 70) : Blend(Color.FromArgb(226, 178, 92), Color.FromArgb(255, 220, 140), _hover ? 1 : breathe * 0.5);
                 using (SolidBrush sh = new SolidBrush(Color.FromArgb(220, 0, 0, 0)))
-                    g.DrawString(w, wf, sh, x + 2, y + 2);
+                    g.DrawString(text, textFont, sh, x + 2, y + 2);
                 using (SolidBrush fill = new SolidBrush(txt))
-                    g.DrawString(w, wf, fill, x, y);
-                if (wf != Font) wf.Dispose();
+                    g.DrawString(text, textFont, fill, x, y);
+                if (textFont != Font) textFont.Dispose();
             }
         }
 

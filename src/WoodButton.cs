@@ -114,19 +114,19 @@ namespace DrataVan
 
             string text = Enabled ? Text : "Updating...";
             // Captions over 4 characters are drawn at 85 %, "Updating..." at 62 %.
-            Font wf = Enabled ? // longer captions are drawn smaller
+            Font textFont = Enabled ? // longer captions are drawn smaller
                 (Text.Length > 4 ? new Font(Font.FontFamily, Font.Size * 0.85f, Font.Style) : Font) :
                 new Font(Font.FontFamily, Font.Size * 0.62f, Font.Style);
-            SizeF sz = g.MeasureString(text, wf);
+            SizeF sz = g.MeasureString(text, textFont);
             // Centred on the 300×84 image rectangle rather than the control size.
             float tx = box.X + (300f - sz.Width) / 2f, ty = box.Y + (84f - sz.Height) / 2f + (_down ? 2 : 0);
             using (SolidBrush sh = new SolidBrush(Color.FromArgb(230, 20, 8, 2)))
-                g.DrawString(text, wf, sh, tx + 2, ty + 2);
+                g.DrawString(text, textFont, sh, tx + 2, ty + 2);
             using (SolidBrush fill = new SolidBrush(
                 !Enabled ? Color.FromArgb(170, 150, 120) :
                 _hover ? Color.FromArgb(255, 236, 190) : Color.FromArgb(240, 214, 160)))
-                g.DrawString(text, wf, fill, tx, ty);
-            if (wf != Font) wf.Dispose();
+                g.DrawString(text, textFont, fill, tx, ty);
+            if (textFont != Font) textFont.Dispose();
         }
     }
 }
