@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DrataVan.Tests
 {
-    // The classic window's jobs, through Program.Main and LauncherForm as a player uses them.
+    // What a player does in the classic window, through Program.Main and LauncherForm.
     public class LauncherTests
     {
         static Dictionary<string, object> Settings(Shard s)

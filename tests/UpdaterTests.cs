@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DrataVan.Tests
 {
-    // The Updater's rules that the jobs rest on.
+    // The Updater's rules that updating and playing rest on.
     public class UpdaterTests
     {
         [Fact]
